@@ -1,0 +1,3 @@
+namespace NetProbe.Core.Models;
+
+public enum NetworkEventLevel { Info, Warning, Error }

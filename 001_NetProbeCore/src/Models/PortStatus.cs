@@ -1,0 +1,3 @@
+namespace NetProbe.Core.Models;
+
+public enum PortStatus { Open, Closed, Timeout }

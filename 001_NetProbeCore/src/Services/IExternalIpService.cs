@@ -1,0 +1,6 @@
+namespace NetProbe.Core.Services;
+
+public interface IExternalIpService
+{
+    Task<string> GetExternalIpAsync(CancellationToken ct = default);
+}

@@ -1,0 +1,7 @@
+namespace NetProbe.App.ViewModels;
+
+/// <summary>接口下拉项</summary>
+public record InterfaceOption(int Index, string Display)
+{
+    public override string ToString() => Display;
+}

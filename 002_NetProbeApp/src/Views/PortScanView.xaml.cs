@@ -1,0 +1,13 @@
+using NetProbe.App.ViewModels;
+using NetProbe.Core.Engines;
+using System.Windows.Controls;
+
+namespace NetProbe.App.Views;
+
+public partial class PortScanView : System.Windows.Controls.UserControl
+{
+    public PortScanView()
+    {
+        InitializeComponent();
+    }
+}

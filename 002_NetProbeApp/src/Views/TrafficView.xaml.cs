@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace NetProbe.App.Views;
+
+public partial class TrafficView : System.Windows.Controls.UserControl
+{
+    public TrafficView()
+    {
+        InitializeComponent();
+    }
+}
