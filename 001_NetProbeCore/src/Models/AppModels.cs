@@ -35,9 +35,6 @@ public record TrafficPacket
     public byte[] RawData { get; init; } = [];
 }
 
-public enum WsDirection { Sent, Received }
-public enum WsOpcode { Continuation, Text, Binary, Close, Ping, Pong }
-
 public record WebSocketMessage
 {
     public int Index { get; init; }
