@@ -1,5 +1,4 @@
 using NetProbe.App.ViewModels;
-using NetProbe.Core.Engines;
 using System.Windows.Controls;
 
 namespace NetProbe.App.Views;

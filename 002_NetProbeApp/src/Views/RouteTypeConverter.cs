@@ -32,7 +32,7 @@ public class RouteProtocolConverter : IValueConverter
             RouteProtocol.Local => "本地",
             RouteProtocol.Dhcp => "DHCP",
             RouteProtocol.Static => "静态",
-            RouteProtocol.Management => "网管",
+            RouteProtocol.Netmgmt => "网管",
             RouteProtocol.Other => "其他",
             _ => value.ToString() ?? ""
         } : "";
