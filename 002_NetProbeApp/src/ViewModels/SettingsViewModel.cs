@@ -4,6 +4,7 @@ using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using NetProbe.App.Views;
+using NetProbe.Core.Models;
 using NetProbe.Core.Services;
 
 namespace NetProbe.App.ViewModels;
