@@ -45,6 +45,7 @@ public static class ParallelWorker
         {
             await foreach (var item in channel.Reader.ReadAllAsync(ct))
             {
+                if (firstError is not null) continue; // 残りは実行せず読み捨て、ライターを待たせたままにしない
                 try
                 {
                     await work(item, ct);
@@ -56,7 +57,6 @@ public static class ParallelWorker
                 catch (Exception ex)
                 {
                     Interlocked.CompareExchange(ref firstError, ex, null);
-                    return;
                 }
             }
         }
