@@ -16,7 +16,7 @@ public class ExternalIpService : IExternalIpService
             var text = (await _http.GetStringAsync(_url, ct)).Trim();
             return IPAddress.TryParse(text, out _) ? text : "-";
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or InvalidOperationException)
+        catch (Exception) when (!ct.IsCancellationRequested)
         {
             return "-";
         }

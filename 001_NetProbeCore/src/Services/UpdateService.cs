@@ -23,9 +23,9 @@ public class UpdateService : IUpdateService
                 && latest > current)
                 return info;
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException
-                                       or NotSupportedException or InvalidOperationException)
+        catch (Exception) when (!ct.IsCancellationRequested)
         {
+            // Checked silently at start: any failure counts as no update.
         }
         return null!;
     }
