@@ -19,7 +19,7 @@ public class AppConfigService : IAppConfigService
     public AppConfigService(string? path = null)
     {
         _path = path ?? Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "WireAtlasCC", "config.json");
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "NetProbe", "config.json");
         Config = Load();
     }
 
