@@ -21,7 +21,9 @@ public partial class NpcapService : INpcapService
     {
         try
         {
-            return Pcap.Version;
+            // SharpPcap answers this sentence instead of throwing when the library is missing.
+            var version = Pcap.Version;
+            return version.StartsWith("Pcap version can't be identified", StringComparison.Ordinal) ? null : version;
         }
         catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException or TypeInitializationException
                                        or BadImageFormatException)
