@@ -42,8 +42,8 @@ public sealed class SystemResourceService : ISystemResourceService
     public SystemResourceSnapshot GetSnapshot()
     {
         var memory = GC.GetGCMemoryInfo();
-        var memoryPercent = memory.TotalAvailableMemoryBytes > 0
-            ? memory.MemoryLoadBytes * 100.0 / memory.TotalAvailableMemoryBytes
+        var memoryPercent = OperatingSystem.IsWindows() ? SampleMemory()
+            : memory.TotalAvailableMemoryBytes > 0 ? memory.MemoryLoadBytes * 100.0 / memory.TotalAvailableMemoryBytes
             : 0;
         var processes = Process.GetProcesses();
         foreach (var p in processes) p.Dispose();
@@ -72,6 +72,26 @@ public sealed class SystemResourceService : ISystemResourceService
 
     [DllImport("kernel32.dll", SetLastError = true)]
     private static extern bool GetSystemTimes(out ulong idleTime, out ulong kernelTime, out ulong userTime);
+
+    /// <summary>Physical memory in use, from GlobalMemoryStatusEx.</summary>
+    [SupportedOSPlatform("windows")]
+    private static double SampleMemory()
+    {
+        var status = new MEMORYSTATUSEX { dwLength = (uint)Marshal.SizeOf<MEMORYSTATUSEX>() };
+        return GlobalMemoryStatusEx(ref status) ? status.dwMemoryLoad : 0;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct MEMORYSTATUSEX
+    {
+        public uint dwLength;
+        public uint dwMemoryLoad;
+        public ulong ullTotalPhys, ullAvailPhys, ullTotalPageFile, ullAvailPageFile, ullTotalVirtual, ullAvailVirtual,
+            ullAvailExtendedVirtual;
+    }
+
+    [DllImport("kernel32.dll", SetLastError = true)]
+    private static extern bool GlobalMemoryStatusEx(ref MEMORYSTATUSEX buffer);
 
     public void Stop()
     {
