@@ -152,7 +152,7 @@ public partial class SettingsViewModel : ObservableObject
             // 确认弹窗
             var ok = await Application.Current.Dispatcher.InvokeAsync(async () =>
                 await MainWindow.Dialog.ShowConfirm("安装更新", $"新版本 {UpdateVersion} 已下载完成。\n\n将关闭当前程序并开始安装，安装完成后会自动重启。"));
-            if (!ok.Result)
+            if (!await ok)
             {
                 UpdateDownloadProgress = "已取消安装，安装包已保存";
                 return;
