@@ -140,7 +140,7 @@ public partial class RouteTableViewModel : ObservableObject, IDisposable
 
         try
         {
-            var nextHop = route.Gateway == "直连" ? "0.0.0.0" : route.Gateway;
+            var nextHop = route.Gateway == "直连" ? route.IsIPv6 ? "::" : "0.0.0.0" : route.Gateway;
             _routeService.DeleteRoute(route.Destination, route.PrefixLength, nextHop, route.InterfaceIndex);
             await Refresh();
         }
@@ -272,7 +272,7 @@ public partial class RouteTableViewModel : ObservableObject, IDisposable
     private static int MaskToPrefix(string mask)
     {
         if (string.IsNullOrWhiteSpace(mask)) return 24;
-        if (int.TryParse(mask, out var prefix) && prefix >= 0 && prefix <= 32) return prefix;
+        if (int.TryParse(mask, out var prefix) && prefix >= 0 && prefix <= 128) return prefix;
         if (!IPAddress.TryParse(mask, out var addr)) return 24;
 
         var bytes = addr.GetAddressBytes();
