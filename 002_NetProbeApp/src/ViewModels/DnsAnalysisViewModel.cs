@@ -107,7 +107,7 @@ public partial class DnsAnalysisViewModel : ObservableObject, IDisposable
         _dispatcher.InvokeAsync(() =>
         {
             ErrorText = message;
-            IsRunning = false;
+            StopCapture();
         });
     }
 

@@ -115,6 +115,13 @@ public partial class HttpCaptureViewModel : ObservableObject, IDisposable
             StatusMessage = statusMsg;
             StartElapsedTimer();
         }
+        else
+        {
+            _proxy.SessionCaptured -= OnSession;
+            _proxy.WebSocketMessageCaptured -= OnWsMessage;
+            _proxy.WebSocketClosed -= OnWsClosed;
+            _proxy.ErrorOccurred -= OnError;
+        }
     }
 
     [RelayCommand]
