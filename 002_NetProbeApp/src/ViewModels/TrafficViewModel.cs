@@ -97,6 +97,11 @@ public partial class TrafficViewModel : ObservableObject, IDisposable
 
         if (IsCapturing)
             StartElapsedTimer();
+        else
+        {
+            _engine.PacketCaptured -= OnPacket;
+            _engine.ErrorOccurred -= OnError;
+        }
     }
 
     [RelayCommand]
