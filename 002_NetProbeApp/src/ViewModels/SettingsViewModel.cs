@@ -216,6 +216,7 @@ public partial class SettingsViewModel : ObservableObject
         if (IsDownloading) return;
         IsDownloading = true;
         DownloadProgress = "正在下载 IPv6 数据库...";
+        var tempPath = Ipv6DbPath + ".download";
 
         try
         {
@@ -228,7 +229,7 @@ public partial class SettingsViewModel : ObservableObject
             var totalBytes = response.Content.Headers.ContentLength ?? -1L;
             await using var stream = await response.Content.ReadAsStreamAsync();
 
-            await using var file = File.Create(Ipv6DbPath);
+            await using var file = File.Create(tempPath);
             var buffer = new byte[81_920];
             long downloaded = 0;
             int read;
@@ -241,12 +242,16 @@ public partial class SettingsViewModel : ObservableObject
                     DownloadProgress = $"下载中... {downloaded * 100 / totalBytes}% ({downloaded / 1024}KB / {totalBytes / 1024}KB)";
             }
 
+            // Only a whole download replaces the database.
+            await file.DisposeAsync();
+            File.Move(tempPath, Ipv6DbPath, true);
             IsIpv6DbInstalled = true;
             DownloadProgress = "下载完成，重启应用后生效";
         }
         catch (Exception ex)
         {
             DownloadProgress = $"下载失败: {ex.Message}";
+            File.Delete(tempPath);
         }
         finally
         {
