@@ -90,12 +90,13 @@ public partial class ConnectionViewModel : ObservableObject, System.IDisposable
 
         _ = LoadConnectionsAsync();
         _refreshCts = new CancellationTokenSource();
-        _refreshTimer = new PeriodicTimer(TimeSpan.FromSeconds(RefreshIntervalSeconds));
+        var timer = _refreshTimer = new PeriodicTimer(TimeSpan.FromSeconds(RefreshIntervalSeconds));
+        var token = _refreshCts.Token;
         _ = Task.Run(async () =>
         {
             try
             {
-                while (await _refreshTimer.WaitForNextTickAsync(_refreshCts.Token))
+                while (await timer.WaitForNextTickAsync(token))
                     await LoadConnectionsAsync();
             }
             catch (OperationCanceledException) { }
