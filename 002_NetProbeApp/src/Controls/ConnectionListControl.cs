@@ -37,7 +37,10 @@ public class ConnectionListControl : FrameworkElement
         AddVisualChild(_visual);
         ClipToBounds = true;
         Focusable = true;
-        App.ThemeChanged += _ => InvalidateVisual();
+        // Subscribed only while shown, so the static event does not keep discarded controls alive.
+        Action<bool> onThemeChanged = _ => InvalidateVisual();
+        Loaded += (_, _) => App.ThemeChanged += onThemeChanged;
+        Unloaded += (_, _) => App.ThemeChanged -= onThemeChanged;
     }
 
     public static readonly DependencyProperty ItemsSourceProperty = DependencyProperty.Register(
@@ -56,8 +59,10 @@ public class ConnectionListControl : FrameworkElement
     private void OnItemsChanged()
     {
         // A source that is not an IReadOnlyList of ConnectionEntry is treated as empty, so nothing
-        // but the column header is drawn.
+        // but the column header is drawn. The selection follows its entry into the new list.
+        var selected = _items != null && _selectedIndex >= 0 && _selectedIndex < _items.Count ? _items[_selectedIndex] : null;
         _items = ItemsSource as IReadOnlyList<ConnectionEntry>;
+        _selectedIndex = selected == null || _items == null ? -1 : _items.ToList().IndexOf(selected);
         RebuildDisplayRows();
         InvalidateVisual();
     }
@@ -107,10 +112,10 @@ public class ConnectionListControl : FrameworkElement
     protected override Visual? GetVisualChild(int index) => _visual;
 
     /// <summary>
-    /// Under unbounded height (for example inside a ScrollViewer) the control asks for 400 instead
-    /// of infinity.
+    /// Under unbounded width or height (for example inside a ScrollViewer) the control asks for 400
+    /// instead of infinity.
     /// </summary>
-    protected override Size MeasureOverride(Size s) => new(s.Width, double.IsInfinity(s.Height) ? 400 : s.Height);
+    protected override Size MeasureOverride(Size s) => new(double.IsInfinity(s.Width) ? 400 : s.Width, double.IsInfinity(s.Height) ? 400 : s.Height);
 
     protected override void OnRender(DrawingContext dc)
     {
@@ -267,8 +272,8 @@ public class ConnectionListControl : FrameworkElement
     /// <summary>
     /// Narrow columns can make maxW zero or negative, so it is held at 1 or more.
     /// </summary>
-    private static FormattedText MakeText(string text, double size, Typeface tf, Brush fg, double maxW)
-        => new(text ?? "", System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight, tf, size, fg, 96)
+    private FormattedText MakeText(string text, double size, Typeface tf, Brush fg, double maxW)
+        => new(text ?? "", System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight, tf, size, fg, VisualTreeHelper.GetDpi(this).PixelsPerDip)
         { MaxTextWidth = Math.Max(1, maxW), MaxLineCount = 1, Trimming = TextTrimming.CharacterEllipsis };
 
     private static readonly Typeface UiTypeface = new("Microsoft YaHei");

@@ -26,12 +26,14 @@ public class HeatMapControl : FrameworkElement
     public HeatMapControl()
     {
         ClipToBounds = true;
-        App.ThemeChanged += _ => InvalidateVisual();
+        Action<bool> onThemeChanged = _ => InvalidateVisual();
+        Loaded += (_, _) => App.ThemeChanged += onThemeChanged;
+        Unloaded += (_, _) => App.ThemeChanged -= onThemeChanged;
     }
 
     public void Refresh() => InvalidateVisual();
 
-    protected override Size MeasureOverride(Size s) => new(s.Width, double.IsInfinity(s.Height) ? 300 : s.Height);
+    protected override Size MeasureOverride(Size s) => new(double.IsInfinity(s.Width) ? 300 : s.Width, double.IsInfinity(s.Height) ? 300 : s.Height);
 
     /// <summary>A /24 fills 16 columns; larger ranges use 32 so the cells stay readable.</summary>
     private (int Columns, double Size) Layout(int count)
