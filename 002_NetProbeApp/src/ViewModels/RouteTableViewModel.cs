@@ -259,9 +259,10 @@ public partial class RouteTableViewModel : ObservableObject, IDisposable
 
     private async Task RunAutoRefresh(CancellationToken ct)
     {
+        var timer = _refreshTimer!;
         try
         {
-            while (await _refreshTimer!.WaitForNextTickAsync(ct))
+            while (await timer.WaitForNextTickAsync(ct))
             {
                 await Application.Current.Dispatcher.InvokeAsync(async () => await Refresh());
             }
@@ -272,7 +273,7 @@ public partial class RouteTableViewModel : ObservableObject, IDisposable
     private static int MaskToPrefix(string mask)
     {
         if (string.IsNullOrWhiteSpace(mask)) return 24;
-        if (int.TryParse(mask, out var prefix) && prefix >= 0 && prefix <= 128) return prefix;
+        if (int.TryParse(mask, out var prefix)) return prefix >= 0 && prefix <= 128 ? prefix : 24;
         if (!IPAddress.TryParse(mask, out var addr)) return 24;
 
         var bytes = addr.GetAddressBytes();
