@@ -46,20 +46,20 @@ public partial class App : Application
         services.AddSingleton<IExternalIpService, ExternalIpService>();
         services.AddSingleton<INpcapService, NpcapService>();
 
-        // Phase 2: Capture engine
+        // Capture engine
         services.AddSingleton<NetProbe.Capture.ICaptureEngine, NetProbe.Capture.NpcapCaptureEngine>();
 
-        // Phase 4: Proxy services
+        // Proxy services
         services.AddSingleton<NetProbe.Capture.Proxy.CertificateManager>();
         services.AddSingleton<NetProbe.Capture.Proxy.HttpProxyServer>();
 
-        // Phase 5: Host scanner + IP geo + Connection tracker
+        // Host scanner + IP geo + Connection tracker
         services.AddSingleton<NetProbe.Capture.Scanner.IHostScanner, NetProbe.Capture.Scanner.HostScanner>();
         services.AddSingleton<NetProbe.Capture.Network.IIpGeoService, NetProbe.Capture.Network.IpGeoService>();
         services.AddSingleton<NetProbe.Capture.Network.IConnectionTracker, NetProbe.Capture.Network.ConnectionTracker>();
         services.AddSingleton<NetProbe.Capture.Quality.IMtrEngine, NetProbe.Capture.Quality.MtrEngine>();
 
-        // P3: New services
+        // Update check + port scanners + route table
         services.AddSingleton<NetProbe.Core.Services.IUpdateService, NetProbe.Core.Services.UpdateService>();
         services.AddSingleton<NetProbe.Capture.Scanner.IPortScanner, NetProbe.Capture.Scanner.PortScanner>();
         services.AddSingleton<NetProbe.Capture.Scanner.ISynScanner, NetProbe.Capture.Scanner.SynScanner>();
