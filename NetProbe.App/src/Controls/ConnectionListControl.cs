@@ -122,8 +122,8 @@ public class ConnectionListControl : FrameworkElement
         base.OnRender(dc);
         // All drawing goes into the child DrawingVisual. RenderOpen replaces its previous content
         // on every pass.
-        using var runtime = _visual.RenderOpen();
-        Render(runtime);
+        using var visualContext = _visual.RenderOpen();
+        Render(visualContext);
     }
 
     /// <summary>
