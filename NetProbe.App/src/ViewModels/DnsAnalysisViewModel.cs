@@ -4,8 +4,10 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using Microsoft.Extensions.DependencyInjection;
 using NetProbe.Capture.Dns;
 using NetProbe.Core.Models;
+using NetProbe.Core.Services;
 using System.Windows.Threading;
 
 namespace NetProbe.App.ViewModels;
@@ -83,7 +85,7 @@ public partial class DnsAnalysisViewModel : ObservableObject, IDisposable
     {
         ErrorText = "";
         // The capture object is created once and reused across later start and stop toggles.
-        _capture ??= new EtwDnsCapture((NetProbe.Core.Services.IProcessInfoService)App.Services.GetService(typeof(NetProbe.Core.Services.IProcessInfoService))!);
+        _capture ??= new EtwDnsCapture(App.Services.GetRequiredService<IProcessInfoService>());
         // Handlers are attached on each start and detached in StopCapture, so repeated toggles
         // never stack subscriptions on the reused capture.
         _capture.QueryCaptured += OnQueryCaptured;
